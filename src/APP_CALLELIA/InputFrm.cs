@@ -18,6 +18,9 @@ namespace EVDAVAN
 
         public InputFrm()
         {
+            this.SBO_Application = SAPbouiCOM.Framework.Application.SBO_Application;
+            this.SBO_Application.ItemEvent += new SAPbouiCOM._IApplicationEvents_ItemEventEventHandler(this.SBO_Application_ItemEvent);
+            this.SBO_Application.MenuEvent += new SAPbouiCOM._IApplicationEvents_MenuEventEventHandler(this.SBO_Application_MenuEvent);
         }
 
         private void SBO_Application_ItemEvent(string FormUID, ref SAPbouiCOM.ItemEvent pVal, out bool BubbleEvent)
@@ -69,7 +72,7 @@ namespace EVDAVAN
             this.mdck = ((SAPbouiCOM.CheckBox)(this.GetItem("Item_8").Specific));
             this.prjck = ((SAPbouiCOM.CheckBox)(this.GetItem("Item_9").Specific));
 
-            this.OnInitializeFormEvents();
+            this.OnCustomInitialize();
         }
 
         private void OnCustomInitialize()
@@ -85,7 +88,7 @@ namespace EVDAVAN
 
             PeriodBox.ExpandType = SAPbouiCOM.BoExpandType.et_ValueDescription;
             CurrencyBox.ExpandType = SAPbouiCOM.BoExpandType.et_ValueDescription;
-            CurrencyBox.Select("Local Currency", SAPbouiCOM.BoSearchKey.psk_Index);
+            CurrencyBox.Select("Local Currency", SAPbouiCOM.BoSearchKey.psk_ByDescription);
             int allCount = 0;
             int counter;
             SAPbobsCOM.FinancePeriods financePeriods;

@@ -2,11 +2,24 @@ using System;
 using System.Linq;
 using SAPbouiCOM.Framework;
 using System.Windows.Forms;
+using Application = SAPbouiCOM.Framework.Application;
 
 namespace EVDAVAN
 {
     class Menu
     {
+        public Menu()
+        {
+            Application.SBO_Application.AppEvent += new SAPbouiCOM._IApplicationEvents_AppEventEventHandler(this.SBO_Application_AppEvent);
+        }
+
+        public void AddMenuItems()
+        {
+            // Reports > MireTra > General Ledger Report
+            SAPbouiCOM.MenuItem oMenuItem = Application.SBO_Application.Menus.Item("43520").SubMenus.Add("EVDAVAN", "MireTra", SAPbouiCOM.BoMenuType.mt_POPUP, -1);
+            oMenuItem.SubMenus.Add("EVDAVAN.InputFrm", "General Ledger Report", SAPbouiCOM.BoMenuType.mt_STRING, -1);
+        }
+
         private void SBO_Application_AppEvent(SAPbouiCOM.BoAppEventTypes EventType)
         {
             // to remove the Reports menu event

@@ -50,7 +50,7 @@ namespace EVDAVAN
             this.Button0.ClickBefore += new SAPbouiCOM._IButtonEvents_ClickBeforeEventHandler(this.Button0_ClickBefore);
             this.Button1 = ((SAPbouiCOM.Button)(this.GetItem("2").Specific));
             this.Button1.ClickBefore += new SAPbouiCOM._IButtonEvents_ClickBeforeEventHandler(this.Button1_ClickBefore);
-            this.OnCustomInitialize();
+            this.dt = this.Grid0.DataTable;
 
         }
 
