@@ -8,7 +8,7 @@ namespace EVDAVAN.Tests
 {
     public class AddOnTests
     {
-        private static readonly object[] CashSale = { "100 - Cash", "03/05/2026", "Sale \"big\", paid", "Customer A", "1,250.00", null, "2,250.00", "BR1", "PC", "PRJ-", "D2", null, "D4", "D5-" };
+        private static readonly object[] CashSale = { "100 - Cash", "03/05/2026", "Sale \"big\", paid", "Customer A", "1,250.00", null, "2,250.00", "BR1", "PC", "PRJ", "D2", null, "D4", "D5" };
 
         [Fact]
         public void StartAddsTheMenusAndShutdownRemovesThemAndEnds()
@@ -93,11 +93,11 @@ namespace EVDAVAN.Tests
                 var cases = new[]
                 {
                     new { Branch = true, Dimensions = false, Project = false, Department = "BR1" },
-                    new { Branch = true, Dimensions = true, Project = false, Department = "BR1PCD2D4D5" },
-                    new { Branch = true, Dimensions = true, Project = true, Department = "BR1PCD2D4D5-PRJ" },
-                    new { Branch = true, Dimensions = false, Project = true, Department = "BR1PRJ" },
-                    new { Branch = false, Dimensions = true, Project = false, Department = "PCD2D4D5" },
-                    new { Branch = false, Dimensions = true, Project = true, Department = "PCD2D4D5-PRJ" },
+                    new { Branch = true, Dimensions = true, Project = false, Department = "BR1-PC-D2-D4-D5" },
+                    new { Branch = true, Dimensions = true, Project = true, Department = "BR1-PC-D2-D4-D5-PRJ" },
+                    new { Branch = true, Dimensions = false, Project = true, Department = "BR1-PRJ" },
+                    new { Branch = false, Dimensions = true, Project = false, Department = "PC-D2-D4-D5" },
+                    new { Branch = false, Dimensions = true, Project = true, Department = "PC-D2-D4-D5-PRJ" },
                     new { Branch = false, Dimensions = false, Project = true, Department = "PRJ" }
                 };
                 foreach (var row in cases)

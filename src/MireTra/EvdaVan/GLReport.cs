@@ -533,7 +533,7 @@ namespace EVDAVAN
 
         private string isNull(string value) {
             if (value != null && !value.Equals("")) {
-                return value;
+                return value + "-";
             } else {
                 return "";
             }
