@@ -20,6 +20,9 @@ namespace EVDAVAN.Tests
 
         public Client(DataSet company)
         {
+            // Mono's X11 driver moves one mouse-hover timer between the threads that the pointer enters,
+            // unsafely: the pointer is kept off the windows, where the report's export thread cannot take it.
+            Cursor.Position = new System.Drawing.Point(Screen.PrimaryScreen.Bounds.Right - 1, Screen.PrimaryScreen.Bounds.Bottom - 1);
             string companyFile = Path.GetTempFileName();
             company.WriteXml(companyFile, XmlWriteMode.WriteSchema);
             this.thread = new Thread(() =>
