@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -126,26 +127,35 @@ namespace EVDAVAN.Tests
         }
 
         [Fact]
-        public void ExportWritesTheCsvToTheFilePicked()
+        public void ExportWritesTheCsvToTheFilePickedAndSaysWhenItCannot()
         {
             string path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".csv");
             using (Client client = new Client(Client.Company(CashSale)))
             {
                 Form report = client.OpenReport();
-                client.Press(report, "Item_2");
-                ComboBox fileName = client.WaitFor(() => Application.OpenForms.Cast<Form>().Where(form => form.Visible)
-                    .SelectMany(Descendants).OfType<ComboBox>()
-                    .FirstOrDefault(box => box.Text == "Test Company_GL_2026-03.csv"));
-                client.On(fileName, () =>
+                Action export = () =>
                 {
-                    fileName.Text = path;
-                    Descendants(fileName.FindForm()).OfType<Button>().Single(button => button.Text == "Save").PerformClick();
-                    return true;
-                });
+                    client.Press(report, "Item_2");
+                    ComboBox fileName = client.WaitFor(() => Application.OpenForms.Cast<Form>().Where(form => form.Visible && form.IsHandleCreated)
+                        .SelectMany(Descendants).OfType<ComboBox>()
+                        .FirstOrDefault(box => box.Text == "Test Company_GL_2026-03.csv"));
+                    client.On(fileName, () => fileName.Text = path);
+                    fileName.BeginInvoke(new Action(Descendants(fileName.FindForm()).OfType<Button>().Single(button => button.Text == "Save").PerformClick));
+                };
+                export();
                 byte[] written = client.WaitFor(() => ReadWhenClosed(path));
                 Assert.Equal(Encoding.UTF8.GetPreamble().Concat(Encoding.UTF8.GetBytes(
                     "Account,Date,Name,Description,Department,Debit,Credit,Balance\n" +
                     "\"100 - Cash\",\"03/05/2026\",\"Sale \"\"big\"\", paid\",\"Customer A\",,\"1250.00\",,\"2250.00\"\n")), written);
+
+                using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None))
+                {
+                    export();
+                    Button overwrite = client.WaitFor(() => Application.OpenForms.Cast<Form>().Where(form => form.Visible && form.Modal && form.IsHandleCreated)
+                        .SelectMany(Descendants).OfType<Button>().FirstOrDefault(button => button.Text == "OK"));
+                    client.On(overwrite, () => { overwrite.PerformClick(); return true; });
+                    Assert.Contains(path, client.WaitFor(() => client.StatusBar.Contains(path) ? client.StatusBar : null));
+                }
             }
         }
 

@@ -93,8 +93,14 @@ namespace SAPbouiCOM
 
         public Menus Menus { get; private set; }
 
+        // The add-on may call it from another thread; the status bar is set on the window's own.
         public void SetStatusBarMessage(string Text, BoMessageTime Seconds, bool IsError)
         {
+            if (this.MainWindow.InvokeRequired)
+            {
+                this.MainWindow.Invoke(new Action(() => this.SetStatusBarMessage(Text, Seconds, IsError)));
+                return;
+            }
             this.statusBar.Text = Text;
         }
 

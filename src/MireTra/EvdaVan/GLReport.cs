@@ -579,11 +579,18 @@ namespace EVDAVAN
             this.result = saveFileDialog1.ShowDialog(win);
             if (result == DialogResult.OK)
             {
-                FileStream fs = new FileStream(saveFileDialog1.FileName, FileMode.Create);
-                StreamWriter sw = new StreamWriter(fs, Encoding.UTF8);
-
-                sw.Write(csv.ToString());
-                sw.Close();
+                try
+                {
+                    using (FileStream fs = new FileStream(saveFileDialog1.FileName, FileMode.Create))
+                    using (StreamWriter sw = new StreamWriter(fs, Encoding.UTF8))
+                    {
+                        sw.Write(csv.ToString());
+                    }
+                }
+                catch (Exception ex)
+                {
+                    SAPbouiCOM.Framework.Application.SBO_Application.SetStatusBarMessage(ex.Message, SAPbouiCOM.BoMessageTime.bmt_Short, true);
+                }
             }
         
         }
