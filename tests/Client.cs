@@ -20,9 +20,6 @@ namespace EVDAVAN.Tests
 
         public Client(DataSet company)
         {
-            // Mono's X11 driver moves one mouse-hover timer between the threads that the pointer enters,
-            // unsafely: the pointer is kept off the windows, where the report's export thread cannot take it.
-            Cursor.Position = new System.Drawing.Point(Screen.PrimaryScreen.Bounds.Right - 1, Screen.PrimaryScreen.Bounds.Bottom - 1);
             string companyFile = Path.GetTempFileName();
             company.WriteXml(companyFile, XmlWriteMode.WriteSchema);
             this.thread = new Thread(() =>
@@ -41,6 +38,9 @@ namespace EVDAVAN.Tests
             this.thread.Start();
             this.MainWindow = this.WaitFor(() => Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Text.StartsWith("SAP Business One") && form.Visible));
             this.statusBar = this.On(this.MainWindow, () => this.MainWindow.Controls.OfType<StatusStrip>().Single().Items[0]);
+            // Mono's X11 driver moves one mouse-hover timer between the threads that the pointer enters,
+            // unsafely: the pointer is kept off the windows, where the report's export thread cannot take it.
+            this.On(this.MainWindow, () => Cursor.Position = new System.Drawing.Point(Screen.PrimaryScreen.Bounds.Right - 1, Screen.PrimaryScreen.Bounds.Bottom - 1));
         }
 
         public Form MainWindow { get; private set; }
