@@ -136,7 +136,7 @@ namespace EVDAVAN.Tests
                 Action export = () =>
                 {
                     client.Press(report, "Item_2");
-                    ComboBox fileName = client.WaitFor(() => Application.OpenForms.Cast<Form>().Where(form => form.Visible && form.IsHandleCreated)
+                    ComboBox fileName = client.WaitFor(() => Application.OpenForms.Cast<Form>().Where(form => form.Visible && form.InvokeRequired)
                         .SelectMany(Descendants).OfType<ComboBox>()
                         .FirstOrDefault(box => box.Text == "Test Company_GL_2026-03.csv"));
                     client.On(fileName, () => fileName.Text = path);
@@ -151,7 +151,7 @@ namespace EVDAVAN.Tests
                 using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None))
                 {
                     export();
-                    Button overwrite = client.WaitFor(() => Application.OpenForms.Cast<Form>().Where(form => form.Visible && form.Modal && form.IsHandleCreated)
+                    Button overwrite = client.WaitFor(() => Application.OpenForms.Cast<Form>().Where(form => form.Visible && form.Modal && form.InvokeRequired)
                         .SelectMany(Descendants).OfType<Button>().FirstOrDefault(button => button.Text == "OK"));
                     client.On(overwrite, () => { overwrite.PerformClick(); return true; });
                     Assert.Contains(path, client.WaitFor(() => client.StatusBar.Contains(path) ? client.StatusBar : null));

@@ -36,7 +36,7 @@ namespace EVDAVAN.Tests
             this.thread.IsBackground = true;
             this.thread.SetApartmentState(ApartmentState.STA);
             this.thread.Start();
-            this.MainWindow = this.WaitFor(() => Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Text.StartsWith("SAP Business One") && form.Visible));
+            this.MainWindow = this.WaitFor(() => Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Text.StartsWith("SAP Business One") && form.Visible && form.InvokeRequired));
             this.statusBar = this.On(this.MainWindow, () => this.MainWindow.Controls.OfType<StatusStrip>().Single().Items[0]);
             // Mono's X11 driver moves one mouse-hover timer between the threads that the pointer enters,
             // unsafely: the pointer is kept off the windows, where the report's export thread cannot take it.
@@ -92,9 +92,11 @@ namespace EVDAVAN.Tests
             throw new TimeoutException();
         }
 
+        // A form counts once its window belongs to the add-on's thread: Mono shows it Visible before that,
+        // and Invoke on it would run on the test's own thread.
         public Form OpenForm(string uid)
         {
-            return Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Name == uid && form.Visible);
+            return Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Name == uid && form.Visible && form.InvokeRequired);
         }
 
         public T On<T>(Control window, Func<T> action)
