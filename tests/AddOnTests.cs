@@ -136,11 +136,18 @@ namespace EVDAVAN.Tests
                 Action export = () =>
                 {
                     client.Press(report, "Item_2");
-                    ComboBox fileName = client.WaitFor(() => Application.OpenForms.Cast<Form>().Where(form => form.Visible && form.InvokeRequired)
+                    ComboBox fileName = client.WaitFor(() => client.OpenForms()
                         .SelectMany(Descendants).OfType<ComboBox>()
                         .FirstOrDefault(box => box.Text == "Test Company_GL_2026-03.csv"));
-                    client.On(fileName, () => fileName.Text = path);
-                    fileName.BeginInvoke(new Action(Descendants(fileName.FindForm()).OfType<Button>().Single(button => button.Text == "Save").PerformClick));
+                    Button save = Descendants(fileName.FindForm()).OfType<Button>().Single(button => button.Text == "Save");
+                    // As a user's click does, Save takes the focus, and with it the file name's caret goes: Mono keeps
+                    // one caret for all threads and draws it on any window's paint, even after its own window has gone.
+                    client.On(fileName, () =>
+                    {
+                        fileName.Text = path;
+                        return save.Focus();
+                    });
+                    client.Click(save, save.PerformClick);
                 };
                 export();
                 byte[] written = client.WaitFor(() => ReadWhenClosed(path));
@@ -151,9 +158,9 @@ namespace EVDAVAN.Tests
                 using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None))
                 {
                     export();
-                    Button overwrite = client.WaitFor(() => Application.OpenForms.Cast<Form>().Where(form => form.Visible && form.Modal && form.InvokeRequired)
+                    Button overwrite = client.WaitFor(() => client.OpenForms().Where(form => form.Modal)
                         .SelectMany(Descendants).OfType<Button>().FirstOrDefault(button => button.Text == "OK"));
-                    client.On(overwrite, () => { overwrite.PerformClick(); return true; });
+                    client.Click(overwrite, overwrite.PerformClick);
                     Assert.Contains(path, client.WaitFor(() => client.StatusBar.Contains(path) ? client.StatusBar : null));
                 }
             }

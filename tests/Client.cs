@@ -36,7 +36,7 @@ namespace EVDAVAN.Tests
             this.thread.IsBackground = true;
             this.thread.SetApartmentState(ApartmentState.STA);
             this.thread.Start();
-            this.MainWindow = this.WaitFor(() => Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Text.StartsWith("SAP Business One") && form.Visible && form.InvokeRequired));
+            this.MainWindow = this.WaitFor(() => this.OpenForms().FirstOrDefault(form => form.Text.StartsWith("SAP Business One")));
             this.statusBar = this.On(this.MainWindow, () => this.MainWindow.Controls.OfType<StatusStrip>().Single().Items[0]);
             // Mono's X11 driver moves one mouse-hover timer between the threads that the pointer enters,
             // unsafely: the pointer is kept off the windows, where the report's export thread cannot take it.
@@ -94,9 +94,14 @@ namespace EVDAVAN.Tests
 
         // A form counts once its window belongs to the add-on's thread: Mono shows it Visible before that,
         // and Invoke on it would run on the test's own thread.
+        public System.Collections.Generic.IEnumerable<Form> OpenForms()
+        {
+            return Application.OpenForms.Cast<Form>().Where(form => form.Visible && form.InvokeRequired);
+        }
+
         public Form OpenForm(string uid)
         {
-            return Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Name == uid && form.Visible && form.InvokeRequired);
+            return this.OpenForms().FirstOrDefault(form => form.Name == uid);
         }
 
         public T On<T>(Control window, Func<T> action)
@@ -115,7 +120,7 @@ namespace EVDAVAN.Tests
         }
 
         // Clicks without waiting on what the click opens: a message box's loop still answers the second call.
-        private void Click(Control window, Action click)
+        public void Click(Control window, Action click)
         {
             window.BeginInvoke(click);
             this.On(window, () => true);
