@@ -123,7 +123,14 @@ namespace EVDAVAN.Tests
         public void Click(Control window, Action click)
         {
             window.BeginInvoke(click);
-            this.On(window, () => true);
+            try
+            {
+                this.On(window, () => true);
+            }
+            catch (ObjectDisposedException) when (window.IsDisposed)
+            {
+                // The click closed its window: it has run.
+            }
         }
 
         public Form OpenInputForm()
