@@ -26,8 +26,7 @@ namespace EVDAVAN
         private void SBO_Application_ItemEvent(string FormUID, ref SAPbouiCOM.ItemEvent pVal, out bool BubbleEvent)
         {
             BubbleEvent = true;
-            SAPbouiCOM.BoEventTypes ev_types = default(SAPbouiCOM.BoEventTypes);
-            ev_types = pVal.EventType;
+            SAPbouiCOM.BoEventTypes ev_types = pVal.EventType;
             if (bModal & FormUID != "AppReport")
             {
                 this.form2.UIAPIRawForm.Freeze(true);

@@ -24,8 +24,7 @@ namespace EVDAVAN
         {
             // to remove the Reports menu event
 
-            SAPbouiCOM.Menus oMenus = null;
-            oMenus = Application.SBO_Application.Menus;
+            SAPbouiCOM.Menus oMenus = Application.SBO_Application.Menus;
             try
             {
                 oMenus.RemoveEx("EVDAVAN.InputFrm");
