@@ -29,9 +29,9 @@ namespace EVDAVAN
             SAPbouiCOM.BoEventTypes ev_types = pVal.EventType;
             if (bModal & FormUID != "AppReport")
             {
-                this.form2.UIAPIRawForm.Freeze(true);
-                this.form2.UIAPIRawForm.Select();
-                this.form2.UIAPIRawForm.Freeze(false);
+                this.reportForm.UIAPIRawForm.Freeze(true);
+                this.reportForm.UIAPIRawForm.Select();
+                this.reportForm.UIAPIRawForm.Freeze(false);
 
                 BubbleEvent = false;
             }
@@ -52,7 +52,7 @@ namespace EVDAVAN
 
         private SAPbouiCOM.Button Button0;
         private SAPbouiCOM.StaticText StaticText0;
-        private GLReport form2;
+        private GLReport reportForm;
 
         public override void OnInitializeComponent()
         {
@@ -143,11 +143,11 @@ namespace EVDAVAN
             bool branches = this.branchck.Checked;
             bool mdimensions = this.mdck.Checked;
             bool projects = this.prjck.Checked;
-            if (form2 == null || !form2.Alive)
+            if (reportForm == null || !reportForm.Alive)
             {
-                form2 = new GLReport(selectedPeriodCode, this.PeriodBox.Selected.Description, this.CurrencyBox.Selected.Value, branches, mdimensions, projects);
+                reportForm = new GLReport(selectedPeriodCode, this.PeriodBox.Selected.Description, this.CurrencyBox.Selected.Value, branches, mdimensions, projects);
                 this.bModal = true;
-                this.form2.Show();
+                this.reportForm.Show();
             }
 
         }
