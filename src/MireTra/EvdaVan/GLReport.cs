@@ -409,8 +409,8 @@ namespace EVDAVAN
             i = 0;
             double dtmp = 0.0;
             double ctmp = 0.0;
-            string credb = "";
-            string balns = "";
+            string creditStr = "";
+            string debitStr = "";
             string output = null;
             int j;
             
@@ -419,8 +419,8 @@ namespace EVDAVAN
                 j = 0;
                 dtmp = 0.0;
                 ctmp = 0.0;
-                credb = "";
-                balns = "";
+                creditStr = "";
+                debitStr = "";
                 output = null;
                 
                     output = (string)oRecordset.Fields.Item("Acc Name/Period").Value; //AcctName
@@ -493,31 +493,31 @@ namespace EVDAVAN
 
                         if (dtmp > 0) {
                             if (ctmp == 0) {
-                                credb = "";
-                                balns = "" + oRecordset.Fields.Item("Debit").Value;
+                                creditStr = "";
+                                debitStr = "" + oRecordset.Fields.Item("Debit").Value;
                             } else if (ctmp > 0) {
-                                credb = "ERROR";
-                                balns = "ERROR";
+                                creditStr = "ERROR";
+                                debitStr = "ERROR";
                             }
                         } else if (dtmp == 0) {
                             if (ctmp == 0) {
-                                credb = "";
-                                balns = "0";
+                                creditStr = "";
+                                debitStr = "0";
                             } else if (ctmp > 0) {
-                                credb = ""+oRecordset.Fields.Item("Credit").Value;
-                                balns = "";
+                                creditStr = ""+oRecordset.Fields.Item("Credit").Value;
+                                debitStr = "";
                             }
                         }
                     }
-                    this.dt.SetValue(j, i, balns);
-                    balns = csvFormat(balns);
-                    balns = balns.Replace(",", "");
-                    this.csv.Append(balns+",");
+                    this.dt.SetValue(j, i, debitStr);
+                    debitStr = csvFormat(debitStr);
+                    debitStr = debitStr.Replace(",", "");
+                    this.csv.Append(debitStr+",");
                     j++;
-                    this.dt.SetValue(j, i, credb);
-                    credb = csvFormat(credb);
-                    credb = credb.Replace(",","");
-                    this.csv.Append(credb+",");
+                    this.dt.SetValue(j, i, creditStr);
+                    creditStr = csvFormat(creditStr);
+                    creditStr = creditStr.Replace(",","");
+                    this.csv.Append(creditStr+",");
                     j++;
                     output = (string)oRecordset.Fields.Item("balance").Value;
                     this.dt.SetValue(j, i, (output == null)?"":output);
