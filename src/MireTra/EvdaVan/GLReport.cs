@@ -428,7 +428,7 @@ namespace EVDAVAN
                     this.csv.Append(csvFormat(output) + ",");
                     j++;
                     output = (string)oRecordset.Fields.Item("Trx Date").Value;
-                    this.dt.SetValue(j, i, oRecordset.Fields.Item(1).Value);
+                    this.dt.SetValue(j, i, output);
                     this.csv.Append(csvFormat(output) + ",");
                     j++;
                     output = (string)oRecordset.Fields.Item("Details").Value;
