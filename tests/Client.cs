@@ -127,9 +127,9 @@ namespace EVDAVAN.Tests
             {
                 this.On(window, () => true);
             }
-            catch (ObjectDisposedException) when (window.IsDisposed)
+            catch (InvalidOperationException) when (!window.IsHandleCreated)
             {
-                // The click closed its window: it has run.
+                // The click closed its window (Mono says so as disposed or as having no handle): it has run.
             }
         }
 
