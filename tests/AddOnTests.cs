@@ -171,8 +171,13 @@ namespace EVDAVAN.Tests
             return control.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(Descendants(child)));
         }
 
+        // Opens the file only once the export has written to it: opened before, it could keep the export out.
         private static byte[] ReadWhenClosed(string path)
         {
+            if (!File.Exists(path) || new FileInfo(path).Length == 0)
+            {
+                return null;
+            }
             try
             {
                 using (FileStream file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None))
