@@ -93,10 +93,20 @@ namespace EVDAVAN.Tests
         }
 
         // A form counts once its window belongs to the add-on's thread: Mono shows it Visible before that,
-        // and Invoke on it would run on the test's own thread.
+        // and Invoke on it would run on the test's own thread. The add-on's threads open and close forms
+        // meanwhile, so the list is read again until it holds still.
         public System.Collections.Generic.IEnumerable<Form> OpenForms()
         {
-            return Application.OpenForms.Cast<Form>().Where(form => form.Visible && form.InvokeRequired);
+            while (true)
+            {
+                try
+                {
+                    return Application.OpenForms.Cast<Form>().Where(form => form.Visible && form.InvokeRequired).ToList();
+                }
+                catch (InvalidOperationException)
+                {
+                }
+            }
         }
 
         public Form OpenForm(string uid)
